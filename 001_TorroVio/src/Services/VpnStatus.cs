@@ -1,0 +1,10 @@
+namespace TorroVio.Services;
+
+public enum VpnStatus
+{
+    Disconnected,
+    Connecting,
+    Connected,
+    Reconnecting,
+    Error
+}
