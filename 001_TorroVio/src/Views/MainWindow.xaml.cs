@@ -246,6 +246,7 @@ public partial class MainWindow : Window
 
             PopulateProvinceFilter();
             RefreshDisplayList();
+            RestoreLastSelected();
         }
         catch (Exception ex)
         {
@@ -332,6 +333,10 @@ public partial class MainWindow : Window
 
     private void UpdateSelectedDisplay()
     {
+        var selected = _provinces.SelectMany(p => p.Areas).Where(a => a.IsSelected).ToList();
+        TxtSelectedArea.Text = selected.Count == 0 ? "未选择节点"
+            : ChkMixed.IsChecked == true ? $"已勾选 {selected.Count} 个节点"
+            : "当前节点: " + selected[0].DisplayName;
     }
 
     // === 连接/断开 ===
@@ -395,6 +400,7 @@ public partial class MainWindow : Window
         if (result.Success)
         {
             _isConnected = true;
+            _settings.LastSelectedArea = area.Address;
             SetConnected(area.DisplayName);
 
             if (ChkClearIE.IsChecked == true)
@@ -496,6 +502,7 @@ public partial class MainWindow : Window
 
     private void HideConnectError()
     {
+        TxtStatusBar.Text = "";
     }
 
     // === 事件处理 ===
@@ -617,9 +624,9 @@ public partial class MainWindow : Window
         var result = MessageBox.Show("确定要退出登录吗？", "提示", MessageBoxButton.YesNo);
         if (result == MessageBoxResult.Yes)
         {
-            // Settings are reloaded from storage so only the remembered password fields change
-            // here.
-            var settings = _settingsSvc.Load();
+            // The window's own settings are changed, so the save in MainWindow_Closing keeps the
+            // password forgotten.
+            var settings = _settings;
             settings.LastPassword = null;
             settings.RememberPassword = false;
             _settingsSvc.Save(settings);
