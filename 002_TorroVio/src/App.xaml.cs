@@ -61,7 +61,7 @@ public partial class App : Application
         {
             using var http = new HttpClient();
             http.Timeout = TimeSpan.FromSeconds(8);
-            var raw = (await http.GetStringAsync(UpdateCheckUrl)).Trim();
+            var raw = (await http.GetStringAsync(Services.ApiService.ServerUrl(UpdateCheckUrl))).Trim();
             var match = Regex.Match(raw, @"v\s*=\s*(\S+)", RegexOptions.IgnoreCase);
             if (!match.Success) return false;
             var serverVer = match.Groups[1].Value.Trim();

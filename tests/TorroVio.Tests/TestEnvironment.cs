@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 
 namespace TorroVio.Tests;
@@ -14,5 +16,14 @@ internal static class TestEnvironment
     {
         Directory.CreateDirectory(DataHome);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+    }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 }

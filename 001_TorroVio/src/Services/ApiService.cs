@@ -13,17 +13,27 @@ public class ApiService
     private const string AREAS_URL = "https://manager1.areas.example/client/areas";
     private const string IP_INFO_URL = "https://www.ipinfo.example/qqip/index.php";
 
+    /// <summary>
+    /// With TORROVIO_API_BASE set (for example http://127.0.0.1:5080) the request goes to that origin
+    /// with the same path and query; unset, the URL stays as written.
+    /// </summary>
+    public static string ServerUrl(string url)
+    {
+        var apiBase = Environment.GetEnvironmentVariable("TORROVIO_API_BASE");
+        return string.IsNullOrEmpty(apiBase) ? url : apiBase.TrimEnd('/') + new Uri(url).PathAndQuery;
+    }
+
     public async Task<LoginResponse?> LoginAsync(string user, string pass, int type)
     {
         var url = $"{LOGIN_URL}?appid={APP_ID}&user={Uri.EscapeDataString(user)}&passwd={Uri.EscapeDataString(pass)}&type={type}";
-        var json = await _http.GetStringAsync(url);
+        var json = await _http.GetStringAsync(ServerUrl(url));
         return JsonSerializer.Deserialize<LoginResponse>(json);
     }
 
     public async Task<List<Area>> GetAreasAsync(int type, string? user = null)
     {
         var url = type == 3 ? AREAS_URL + "?type=3" : AREAS_URL + "?type=1&user=" + Uri.EscapeDataString(user ?? "");
-        var json = await _http.GetStringAsync(url);
+        var json = await _http.GetStringAsync(ServerUrl(url));
         return ParseAreas(json);
     }
 
@@ -63,7 +73,7 @@ public class ApiService
     {
         try
         {
-            var json = await _http.GetStringAsync("https://www.ipinfo.example/adv.json");
+            var json = await _http.GetStringAsync(ServerUrl("https://www.ipinfo.example/adv.json"));
             var list = JsonSerializer.Deserialize<List<AdvItem>>(json);
             return list?.Count > 0 ? list[0] : null;
         }
@@ -74,7 +84,7 @@ public class ApiService
     {
         try
         {
-            var json = await _http.GetStringAsync(IP_INFO_URL);
+            var json = await _http.GetStringAsync(ServerUrl(IP_INFO_URL));
             var doc = System.Text.Json.Nodes.JsonNode.Parse(json);
             var addr = doc?["addr"]?.GetValue<string>() ?? doc?["location"]?.GetValue<string>() ?? doc?["city"]?.GetValue<string>();
             var ip = doc?["ip"]?.GetValue<string>() ?? doc?["query"]?.GetValue<string>();
