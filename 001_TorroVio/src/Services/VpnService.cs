@@ -583,10 +583,10 @@ public class VpnService
 
                 while (!token.IsCancellationRequested)
                 {
-                    // The loop only reacts when the status is still Connected. Once a reconnect
-                    // changes the status to Reconnecting or Error, a failed reconnect is not tried
-                    // again by this loop.
-                    if (!IsConnected() && CurrentStatus == VpnStatus.Connected)
+                    // The loop reacts when the status is Connected, or Error after a failed
+                    // reconnect, so reconnects go on until MaxReconnectAttempts; while Reconnecting it
+                    // waits.
+                    if (!IsConnected() && (CurrentStatus == VpnStatus.Connected || (CurrentStatus == VpnStatus.Error && _reconnectCount > 0)))
                     {
                         Log("检测到连接断开");
                         if (AutoReconnect)
