@@ -445,6 +445,7 @@ public partial class MainWindow : Window
             {
                 case VpnStatus.Connected:
                     _isConnected = true;
+                    SetConnected("");
                     break;
                 case VpnStatus.Reconnecting:
                     // Amber marks reconnecting, green (16,185,129) marks connected, and slate
