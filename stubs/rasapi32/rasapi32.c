@@ -194,12 +194,13 @@ static void *dial(void *arg)
         pthread_mutex_unlock(&lock);
         return NULL;
     }
+    int error = fd >= 0 ? ERROR_SUCCESS : ERROR_CONNECTION_FAILED;
     c->fd = fd;
     c->state = fd >= 0 ? RASCS_Connected : RASCS_Disconnected;
-    c->error = fd >= 0 ? ERROR_SUCCESS : ERROR_CONNECTION_FAILED;
+    c->error = error;
     pthread_mutex_unlock(&lock);
 
-    report(handle, c->state == RASCS_Connected ? RASCS_Connected : 2, c->error);
+    report(handle, fd >= 0 ? RASCS_Connected : 2, error);
     return NULL;
 }
 
