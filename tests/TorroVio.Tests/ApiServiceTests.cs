@@ -53,6 +53,7 @@ public class ApiServiceTests
         Assert.True(areas[0].IsActive);
         Assert.True(areas[0].IsHybrid);
         Assert.False(areas[1].IsActive);
+        Assert.True(areas[3].IsActive);
         Assert.Equal(35, areas[0].Ping);
     }
 
@@ -63,6 +64,8 @@ public class ApiServiceTests
 
         Assert.Equal(["127.0.0.1:17301", "127.0.0.1:17302"], areas.Select(a => a.Address));
         Assert.All(areas, a => Assert.Equal("广东静态", a.Pname));
+        Assert.All(areas, a => Assert.True(a.IsActive));
+        Assert.Equal([18, 22], areas.Select(a => a.Ping));
         Assert.Empty(await _api.GetAreasAsync(1, "guest"));
     }
 

@@ -57,9 +57,9 @@ public class ApiService
                         Pname = pname,
                         Name = areaNode?["name"]?.GetValue<string>(),
                         Address = areaNode?["address"]?.GetValue<string>() ?? areaNode?["ip"]?.GetValue<string>(),
-                        Status = areaNode?["status"]?.GetValue<int>() == 1 ? "1" : "0",
+                        Status = areaNode?["status"]?.ToString() is "1" or "true" ? "1" : "0",
                         Hybrid = areaNode?["hybrid"],
-                        Ping = areaNode?["ping"]?.GetValue<int>() ?? 0
+                        Ping = int.TryParse(areaNode?["ping"]?.ToString(), out var ping) ? ping : 0
                     };
                     if (!string.IsNullOrEmpty(area.Address)) list.Add(area);
                 }
