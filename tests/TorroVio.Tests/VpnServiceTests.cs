@@ -61,6 +61,26 @@ public class VpnServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task Disconnect_WhileDiallingEndsThePendingConnect()
+    {
+        var dialling = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var release = new ManualResetEventSlim();
+        _vpn.LogMessage += msg =>
+        {
+            if (msg.StartsWith("拨号状态") && dialling.TrySetResult()) release.Wait();
+        };
+        var connect = _vpn.ConnectAsync(_server, "PPTP", "demo", "demo123");
+        await dialling.Task;
+
+        await _vpn.DisconnectAsync();
+        release.Set();
+
+        var result = await connect.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.False(result.Success);
+        Assert.Equal(VpnStatus.Disconnected, _vpn.CurrentStatus);
+    }
+
+    [Fact]
     public async Task Connect_WithNothingListeningFailsWithError800sText()
     {
         var result = await _vpn.ConnectAsync($"127.0.0.1:{TestEnvironment.FreePort()}", "PPTP", "demo", "demo123");

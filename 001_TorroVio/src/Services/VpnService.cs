@@ -661,6 +661,8 @@ public class VpnService
         if (_currentHandle != IntPtr.Zero)
         {
             RasHangUp(_currentHandle);
+            // A hung-up dial gets no final callback, so its pending task is ended here.
+            _dialCompletion?.TrySetResult(new VpnConnectResult { Success = false, ErrorCode = 0, Message = "拨号中止" });
         }
     }
 
