@@ -2,6 +2,7 @@
  * Stand-in for Windows RAS (rasapi32.dll) where it does not exist; the tests build it with gcc as
  * rasapi32.dll next to themselves. Only the seven functions VpnService declares, reading the structs
  * as VpnService marshals them (CharSet.Unicode: UTF-16 strings).
+ * An entry is refused with an encryption type other than ET_None..ET_Optional (0-3).
  * Phone-book entries are kept in memory. Dialling an entry opens a TCP connection to its address
  * (host:port, 1723 where no port is given): the link is up while that connection is open.
  */
@@ -21,17 +22,29 @@ typedef uint16_t WCHAR;
 #define ERROR_INVALID_PARAMETER 87
 #define ERROR_CANNOT_FIND_PHONEBOOK_ENTRY 623
 #define ERROR_CONNECTION_FAILED 800
+#define ET_Optional 3
 #define RASCS_Connected 0x2000
 #define RASCS_Disconnected 0x2001
 #define WM_RASDIALEVENT 0xCCCD
 #define MAX_ENTRIES 16
 #define MAX_CONNECTIONS 256
 
-/* RASENTRY up to the field this stand-in reads. */
+/* RASENTRY up to the fields this stand-in reads. */
 typedef struct {
     int32_t dwSize, dwfOptions, dwCountryID, dwCountryCode;
     WCHAR szAreaCode[11];
     WCHAR szLocalPhoneNumber[129];
+    int32_t dwAlternateOffset;
+    uint8_t ipaddrs[5][4];
+    int32_t dwFrameSize, dwfNetProtocols, dwFramingProtocol;
+    WCHAR szScript[260], szAutodialDll[260], szAutodialFunc[260], szDeviceType[17], szDeviceName[129];
+    WCHAR szX25PadType[33], szX25Address[201], szX25Facilities[201], szX25UserData[201];
+    int32_t dwChannels, dwReserved1, dwReserved2, dwSubEntries, dwDialMode, dwDialExtraPercent;
+    int32_t dwDialExtraSampleSeconds, dwHangUpExtraPercent, dwHangUpExtraSampleSeconds;
+    int32_t dwIdleDisconnectSeconds, dwType, dwEncryptionType, dwCustomAuthKey;
+    uint32_t guidId[4];
+    WCHAR szCustomDialDll[260];
+    int32_t dwVpnStrategy, dwfOptions2;
 } RASENTRY_HEAD;
 
 typedef struct {
@@ -105,7 +118,8 @@ int32_t RasSetEntryProperties(const WCHAR *book, const WCHAR *name, const RASENT
                               int32_t entrySize, void *deviceInfo, int32_t deviceInfoSize)
 {
     (void)entrySize; (void)deviceInfo; (void)deviceInfoSize;
-    if (!name || !entry) return ERROR_INVALID_PARAMETER;
+    if (!name || !entry || entry->dwEncryptionType < 0 || entry->dwEncryptionType > ET_Optional)
+        return ERROR_INVALID_PARAMETER;
     pthread_mutex_lock(&lock);
     struct entry *e = find_entry(book, name);
     for (int i = 0; !e && i < MAX_ENTRIES; i++)

@@ -70,7 +70,7 @@ public class VpnServiceTests : IDisposable
             if (msg.StartsWith("拨号状态") && dialling.TrySetResult()) release.Wait();
         };
         var connect = _vpn.ConnectAsync(_server, "PPTP", "demo", "demo123");
-        await dialling.Task;
+        await dialling.Task.WaitAsync(TimeSpan.FromSeconds(10));
 
         await _vpn.DisconnectAsync();
         release.Set();

@@ -192,7 +192,7 @@ public class VpnService
     private const int RASEO2_UsePreSharedKey = 0x00000010;
 
     // ET_RequireMax
-    private const int ET_RequireMax = 11;
+    private const int ET_RequireMax = 2;
 
     private const int VS_PptpOnly = 1;
     private const int VS_L2tpOnly = 3;
