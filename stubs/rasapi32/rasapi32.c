@@ -1,8 +1,9 @@
 /*
  * Stand-in for Windows RAS (rasapi32.dll) where it does not exist; the tests build it with gcc as
- * rasapi32.dll next to themselves. Only the seven functions VpnService declares, reading the structs
+ * rasapi32.dll next to themselves. Only the eight functions VpnService declares, reading the structs
  * as VpnService marshals them (CharSet.Unicode: UTF-16 strings).
- * An entry is refused with an encryption type other than ET_None..ET_Optional (0-3).
+ * An entry is refused with an encryption type other than ET_None..ET_Optional (0-3); one that asks for
+ * a pre-shared key (RASEO2_UsePreSharedKey) dials only once RasSetCredentials has stored the key.
  * Phone-book entries are kept in memory. Dialling an entry opens a TCP connection to its address
  * (host:port, 1723 where no port is given): the link is up while that connection is open.
  */
@@ -22,7 +23,10 @@ typedef uint16_t WCHAR;
 #define ERROR_INVALID_PARAMETER 87
 #define ERROR_CANNOT_FIND_PHONEBOOK_ENTRY 623
 #define ERROR_CONNECTION_FAILED 800
+#define ERROR_L2TP_SECURITY 789
 #define ET_Optional 3
+#define RASEO2_UsePreSharedKey 0x10
+#define RASCM_PreSharedKey 0x10
 #define RASCS_Connected 0x2000
 #define RASCS_Disconnected 0x2001
 #define WM_RASDIALEVENT 0xCCCD
@@ -48,6 +52,11 @@ typedef struct {
 } RASENTRY_HEAD;
 
 typedef struct {
+    int32_t dwSize, dwMask;
+    WCHAR szUserName[257], szPassword[257], szDomain[16];
+} RASCREDENTIALS;
+
+typedef struct {
     int32_t dwSize;
     WCHAR szEntryName[257], szPhoneNumber[129], szCallbackNumber[129];
     WCHAR szUserName[257], szPassword[257], szDomain[16];
@@ -64,8 +73,8 @@ typedef int32_t (*RasDialFunc2)(intptr_t callbackId, int32_t subEntry, intptr_t 
                                 uint32_t message, int32_t state, int32_t error, int32_t extendedError);
 
 struct entry {
-    int used;
-    WCHAR book[260], name[257], address[129], user[257], password[257];
+    int used, use_psk;
+    WCHAR book[260], name[257], address[129], user[257], password[257], psk[257];
 };
 
 struct connection {
@@ -132,8 +141,21 @@ int32_t RasSetEntryProperties(const WCHAR *book, const WCHAR *name, const RASENT
         wcopy(e->name, name, 257);
     }
     wcopy(e->address, entry->szLocalPhoneNumber, 129);
+    e->use_psk = (entry->dwfOptions2 & RASEO2_UsePreSharedKey) != 0;
     pthread_mutex_unlock(&lock);
     return ERROR_SUCCESS;
+}
+
+int32_t RasSetCredentials(const WCHAR *book, const WCHAR *name, const RASCREDENTIALS *credentials,
+                          int32_t clearCredentials)
+{
+    if (!name || !credentials) return ERROR_INVALID_PARAMETER;
+    pthread_mutex_lock(&lock);
+    struct entry *e = find_entry(book, name);
+    if (e && (credentials->dwMask & RASCM_PreSharedKey))
+        wcopy(e->psk, clearCredentials ? no_book : credentials->szPassword, 257);
+    pthread_mutex_unlock(&lock);
+    return e ? ERROR_SUCCESS : ERROR_CANNOT_FIND_PHONEBOOK_ENTRY;
 }
 
 int32_t RasSetEntryDialParams(const WCHAR *book, const RASDIALPARAMS *params, int32_t removePassword)
@@ -201,14 +223,14 @@ static void *dial(void *arg)
         if (!report(handle, state, ERROR_SUCCESS)) return NULL;
     }
 
-    int fd = open_tcp(c->address);
+    int fd = c->error ? -1 : open_tcp(c->address);
     pthread_mutex_lock(&lock);
     if (c->hung_up) {
         if (fd >= 0) close(fd);
         pthread_mutex_unlock(&lock);
         return NULL;
     }
-    int error = fd >= 0 ? ERROR_SUCCESS : ERROR_CONNECTION_FAILED;
+    int error = fd >= 0 ? ERROR_SUCCESS : c->error ? c->error : ERROR_CONNECTION_FAILED;
     c->fd = fd;
     c->state = fd >= 0 ? RASCS_Connected : RASCS_Disconnected;
     c->error = error;
@@ -236,6 +258,7 @@ int32_t RasDial(void *extensions, const WCHAR *book, const RASDIALPARAMS *params
     memset(c, 0, sizeof *c);
     c->used = 1;
     c->fd = -1;
+    c->error = e->use_psk && !e->psk[0] ? ERROR_L2TP_SECURITY : ERROR_SUCCESS;
     for (int i = 0; i < 128 && e->address[i]; i++)
         c->address[i] = e->address[i] < 128 ? (char)e->address[i] : '?';
     c->notify = notifier;

@@ -162,6 +162,20 @@ public class VpnService
     private struct RASIPADDR { public byte a, b, c, d; }
     private struct RASIPV6ADDR { [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)] public byte[] addr; }
 
+    // RASCREDENTIALS (Unicode 版)
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct RASCREDENTIALS
+    {
+        public int dwSize;
+        public int dwMask;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 257)]
+        public string szUserName;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 257)]
+        public string szPassword;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+        public string szDomain;
+    }
+
     // 常量
     private const string EntryName = "TorroVio_Auto";
     private const string PhoneBookName = "torrovio.pbk";
@@ -191,6 +205,9 @@ public class VpnService
     private const int RASEO2_DontUseRasCredentials = 0x00000008;
     private const int RASEO2_UsePreSharedKey = 0x00000010;
 
+    // RASCREDENTIALS.dwMask
+    private const int RASCM_PreSharedKey = 0x00000010;
+
     // ET_RequireMax
     private const int ET_RequireMax = 2;
 
@@ -213,6 +230,10 @@ public class VpnService
     [DllImport(RasApi32, EntryPoint = "RasSetEntryDialParams", CharSet = CharSet.Unicode)]
     private static extern int RasSetEntryDialParams(
         string lpszPhonebook, ref RASDIALPARAMS lprasdialparams, bool fRemovePassword);
+
+    [DllImport(RasApi32, EntryPoint = "RasSetCredentials", CharSet = CharSet.Unicode)]
+    private static extern int RasSetCredentials(
+        string lpszPhonebook, string lpszEntry, ref RASCREDENTIALS lpCredentials, bool fClearCredentials);
 
     [DllImport(RasApi32, EntryPoint = "RasDeleteEntry", CharSet = CharSet.Unicode)]
     private static extern int RasDeleteEntry(string lpszPhonebook, string szEntry);
@@ -541,6 +562,15 @@ public class VpnService
         var result = RasSetEntryProperties(_phoneBookPath, EntryName, ref entry, entry.dwSize, IntPtr.Zero, 0);
         if (result != ERROR_SUCCESS)
             throw new InvalidOperationException("创建拨号器失败: " + GetErrorMessage(result));
+
+        // L2TP 预共享密钥随条目保存
+        if ((entry.dwfOptions2 & RASEO2_UsePreSharedKey) != 0)
+        {
+            var credentials = new RASCREDENTIALS { dwSize = Marshal.SizeOf<RASCREDENTIALS>(), dwMask = RASCM_PreSharedKey, szPassword = psk! };
+            result = RasSetCredentials(_phoneBookPath, EntryName, ref credentials, fClearCredentials: false);
+            if (result != ERROR_SUCCESS)
+                throw new InvalidOperationException("写入预共享密钥失败: " + GetErrorMessage(result));
+        }
     }
 
     private void SetCredentials(string username, string password)
