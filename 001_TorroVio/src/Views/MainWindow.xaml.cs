@@ -276,6 +276,7 @@ public partial class MainWindow : Window
         foreach (var pg in _provinces.Where(pg => !pg.ProvinceName.Contains("全国")))
             CmbProvince.Items.Add(pg.ProvinceName);
         CmbProvince.SelectedIndex = 0;
+        _filterProvince = "省份选择";
         CmbProvince.SelectionChanged += CmbProvince_SelectionChanged;
     }
 
