@@ -39,7 +39,7 @@ public partial class LoginWindow : Window
 
     private async void Input_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        if (e.Key == Key.Enter) await DoLogin();
+        if (e.Key == Key.Enter && BtnLogin.IsEnabled) await DoLogin();
     }
 
     private async System.Threading.Tasks.Task DoLogin()

@@ -43,7 +43,7 @@ public partial class LoginWindow : Window
 
     private async void Input_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter)
+        if (e.Key == Key.Enter && BtnLogin.IsEnabled)
             await DoLogin();
     }
 
