@@ -19,7 +19,7 @@ public class SettingsService
             var json = File.ReadAllText(_settingsPath);
             var s = JsonSerializer.Deserialize<AppSettings>(json) ?? new AppSettings();
             if (s.RememberPassword && !string.IsNullOrEmpty(s.LastPassword))
-                s.LastPassword = Decrypt(s.LastPassword);
+                try { s.LastPassword = Decrypt(s.LastPassword); } catch { s.LastPassword = null; }
             return s;
         }
         catch { return new AppSettings(); }
