@@ -57,7 +57,7 @@ public class ApiService
                         Pname = pname,
                         Name = areaNode?["name"]?.GetValue<string>(),
                         Address = areaNode?["address"]?.GetValue<string>() ?? areaNode?["ip"]?.GetValue<string>(),
-                        Status = areaNode?["status"]?.ToString() is "1" or "true" ? "1" : "0",
+                        Status = areaNode?["status"],
                         Hybrid = areaNode?["hybrid"],
                         Ping = int.TryParse(areaNode?["ping"]?.ToString(), out var ping) ? ping : 0
                     };
