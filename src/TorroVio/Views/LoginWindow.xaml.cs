@@ -10,7 +10,7 @@ namespace TorroVio.Views;
 public partial class LoginWindow : Window
 {
     private readonly ApiService _api = new();
-    private readonly SettingsService _settings = new();
+    private readonly SettingsService _settingsSvc = new();
 
     public LoginWindow()
     {
@@ -27,7 +27,7 @@ public partial class LoginWindow : Window
 
     private void LoadSavedCredentials()
     {
-        var s = _settings.Load();
+        var s = _settingsSvc.Load();
         if (s.RememberPassword)
         {
             TxtUsername.Text = s.LastUsername ?? "";
@@ -68,16 +68,16 @@ public partial class LoginWindow : Window
 
             if (resp != null && resp.IsSuccess && resp.Data != null)
             {
-                var s = _settings.Load();
+                var s = _settingsSvc.Load();
                 bool remember = ChkRemember.IsChecked == true;
                 s.LastUsername = user;
                 s.LastPassword = remember ? pass : null;
                 s.RememberPassword = remember;
                 s.LoginType = type;
-                _settings.Save(s);
+                _settingsSvc.Save(s);
 
                 MainWindow mw;
-                try { mw = new MainWindow(resp.Data, user, pass, type, _api, _settings); }
+                try { mw = new MainWindow(resp.Data, user, pass, type, _api, _settingsSvc); }
                 catch (Exception ex)
                 {
                     var msg = $"[构造MainWindow]\n{ex.GetType().Name}: {ex.Message}\n{ex.StackTrace}";

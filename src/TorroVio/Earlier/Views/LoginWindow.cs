@@ -11,8 +11,8 @@ namespace TorroVio.Views;
 
 public partial class LoginWindow : Window
 {
-    private readonly ApiService      _api      = new();
-    private readonly SettingsService _settings = new();
+    private readonly ApiService      _api         = new();
+    private readonly SettingsService _settingsSvc = new();
 
     public LoginWindow()
     {
@@ -24,7 +24,7 @@ public partial class LoginWindow : Window
 
     private void LoadSavedCredentials()
     {
-        var s = _settings.Load();
+        var s = _settingsSvc.Load();
         if (s.RememberPassword)
         {
             TxtUsername.Text      = s.LastUsername ?? "";
@@ -63,18 +63,18 @@ public partial class LoginWindow : Window
 
             if (result != null && result.IsSuccess && result.Data != null)
             {
-                var s = _settings.Load();
+                var s = _settingsSvc.Load();
                 s.LastUsername    = user;
                 bool remember     = ChkRemember.IsChecked == true;
                 s.LastPassword    = remember ? pass : null;
                 s.RememberPassword = remember;
                 s.LoginType       = type;
-                _settings.Save(s);
+                _settingsSvc.Save(s);
 
                 MainWindow mw;
                 try
                 {
-                    mw = new MainWindow(result.Data, user, pass, type, _api, _settings);
+                    mw = new MainWindow(result.Data, user, pass, type, _api, _settingsSvc);
                 }
                 catch (Exception ex2)
                 {
