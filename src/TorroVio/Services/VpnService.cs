@@ -840,8 +840,8 @@ public class VpnService
             4 => "验证中",
             5 => "认证中",
             6 => "等待回调",
-            0x2000 => "已连接",
-            0x2001 => "已断开",
+            RASCS_Connected => "已连接",
+            RASCS_Disconnected => "已断开",
             _ => $"状态 {state}"
         };
     }
