@@ -47,7 +47,7 @@ public partial class LoginWindow : Window
             await DoLogin();
     }
 
-    private async System.Threading.Tasks.Task DoLogin()
+    private async Task DoLogin()
     {
         var user = TxtUsername.Text.Trim();
         var pass = TxtPassword.Password;

@@ -628,15 +628,13 @@ public partial class MainWindow : Window
         {
             // The window's own settings are changed, so the save in MainWindow_Closing keeps the
             // password forgotten.
-            var settings = _settings;
-            settings.LastPassword = null;
-            settings.RememberPassword = false;
-            _settingsSvc.Save(settings);
+            _settings.LastPassword = null;
+            _settings.RememberPassword = false;
+            _settingsSvc.Save(_settings);
 
             // Not awaited, so the login window opens while the disconnect is still in progress.
             if (_isConnected) _ = _vpn.DisconnectAsync();
-            var loginWin = new LoginWindow();
-            loginWin.Show();
+            new LoginWindow().Show();
             Close();
         }
     }
