@@ -492,7 +492,7 @@ public partial class MainWindow : Window
     {
         BtnConnect.IsEnabled = true;
         BtnConnect.Content = "一键连接";
-        BtnConnect.SetResourceReference(Control.BackgroundProperty, "PrimaryBlueBrush");
+        BtnConnect.SetResourceReference(Control.BackgroundProperty, "PrimaryBrush");
         StatusBarDot.Fill = new SolidColorBrush(Color.FromRgb(148, 163, 184));
         TxtStatusBar.Text = "未连接";
     }
